@@ -19,7 +19,7 @@ namespace Lantenix.Common.SignalR
         }
         public HubConnectionState State => _toAdapt.State;
 
-        public Task DisposeAsync() => _toAdapt.DisposeAsync();
+        public Task DisposeAsync() => _toAdapt.DisposeAsync().AsTask();
 
         public Task InvokeCoreAsync(string method, params object[] args) => _toAdapt.InvokeCoreAsync(method, args);
 

@@ -17,7 +17,7 @@ namespace Lantenix.Common.SignalR
 
         public void Intercept(IInvocation invocation)
         {
-            _hubClient.HubConnection.InvokeCoreAsync(invocation.Method.Name, invocation.Arguments);
+            invocation.ReturnValue = _hubClient.HubConnection.InvokeCoreAsync(invocation.Method.Name, invocation.Arguments);
         }
     }
 }

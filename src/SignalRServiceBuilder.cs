@@ -35,7 +35,7 @@ namespace Lantenix.Common.SignalR
             {
                 // Uses SignalRServiceBuilder itself as the discriminator for the single unnamed
                 // client.
-                Services.AddSingleton<IHubClient, HubClient<SignalRServiceBuilder>>();
+                Services.AddSingleton<IHubClient>(provider => provider.GetRequiredService<HubClient<SignalRServiceBuilder>>());
                 AddClient<SignalRServiceBuilder>(getHubRegistrationUrl, builder);
             });
         }
@@ -72,16 +72,15 @@ namespace Lantenix.Common.SignalR
             var options = provider.GetRequiredService<IOptions<HttpConnectionOptions>>();
             var httpConnectionOptions = options.Value;
             // A Url already set in the configured HttpConnectionOptions takes precedence; the
-            // delegate is called only when none is set, and its result is written into that
-            // options instance.
-            httpConnectionOptions.Url ??= getHubRegistrationUrl(provider);
+            // delegate is called only when none is set, and its result is used for this client alone.
+            var url = httpConnectionOptions.Url ?? getHubRegistrationUrl(provider);
 
             var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
 
             // If Url is still null here, InvalidOperationException is thrown when the client is
             // first resolved.
             return new HubConnectionAdapter(new HubConnection(new HttpConnectionFactory(options, loggerFactory),
-                provider.GetRequiredService<IHubProtocol>(), new UriEndPoint(httpConnectionOptions.Url ?? throw new InvalidOperationException("No agenthublocation configured")), 
+                provider.GetRequiredService<IHubProtocol>(), new UriEndPoint(url ?? throw new InvalidOperationException("No agenthublocation configured")), 
                 provider, 
                 loggerFactory, 
                 provider.GetRequiredService<IRetryPolicy>()));

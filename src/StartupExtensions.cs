@@ -45,7 +45,7 @@ namespace Lantenix.Common.SignalR
         public static IApplicationBuilder UseLantenixSignalR(this IApplicationBuilder app)
         {
             var applicationLifetime = app.ApplicationServices.GetRequiredService<IHostApplicationLifetime>();
-            var hubConnections = app.ApplicationServices.GetService<IReadOnlyCollection<IHubClientLifetime>>();
+            var hubConnections = app.ApplicationServices.GetServices<IHubClientLifetime>();
             applicationLifetime.ApplicationStarted.Register(() =>
             {
                 // Starts are not awaited, so application startup is not held up by a hub that

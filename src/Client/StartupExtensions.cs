@@ -33,12 +33,8 @@ namespace Lantenix.Common.SignalR.Client
                 var options = provider.GetRequiredService<IOptions<HttpConnectionOptions>>();
                 var options1 = options.Value;
 
-                // A configured Url wins; the callback only fills the gap, and its result is
-                // written into the shared options value.
-                if (options1.Url == null)
-                {
-                    options1.Url = getHubRegistrationUrl.Invoke(provider);
-                }
+                // A configured Url wins; the callback only fills the gap, for this client alone.
+                var url = options1.Url ?? getHubRegistrationUrl.Invoke(provider);
 
                 var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
 
@@ -46,7 +42,7 @@ namespace Lantenix.Common.SignalR.Client
 
                 // Throws if the callback also returned null, so resolution fails rather than
                 // building a connection without an endpoint.
-                var endPoint = new UriEndPoint(options.Value.Url ?? throw new InvalidOperationException("No agenthublocation configured"));
+                var endPoint = new UriEndPoint(url ?? throw new InvalidOperationException("No agenthublocation configured"));
 
                 return new HubClient<TClientMethods, TServerMethods>(new HubConnection(
                     httpFactory,
