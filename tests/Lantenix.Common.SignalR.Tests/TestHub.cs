@@ -63,7 +63,7 @@ namespace Lantenix.Common.SignalR.Tests
             return new HubServer(app);
         }
 
-        public Uri Url() => new Uri(_app.Urls.Single() + "/hub");
+        public Uri Url() => Url(new Uri(_app.Urls.Single()).Port);
 
         public Task<string> Next() =>
             _app.Services.GetRequiredService<Channel<string>>().Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
