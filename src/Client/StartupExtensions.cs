@@ -31,10 +31,10 @@ namespace Lantenix.Common.SignalR.Client
             return services.AddSingleton(provider =>
             {
                 var options = provider.GetRequiredService<IOptions<HttpConnectionOptions>>();
-                var options1 = options.Value;
+                var httpConnectionOptions = options.Value;
 
                 // A configured Url wins; the callback only fills the gap, for this client alone.
-                var url = options1.Url ?? getHubRegistrationUrl.Invoke(provider);
+                var url = httpConnectionOptions.Url ?? getHubRegistrationUrl.Invoke(provider);
 
                 var loggerFactory = provider.GetRequiredService<ILoggerFactory>();
 
