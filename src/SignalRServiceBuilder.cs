@@ -54,13 +54,11 @@ namespace Lantenix.Common.SignalR
                 {
                     // Each client receives a fresh DualCheckLocking over a fresh AsyncLock, so no
                     // lock is shared between clients.
-                    HubClient<TDiscriminator> hubClient = new HubClient<TDiscriminator>(CreateConnection(getHubRegistrationUrl, provider), 
+                    return new HubClient<TDiscriminator>(CreateConnection(getHubRegistrationUrl, provider), 
                             provider.GetRequiredService<ILog>(), 
                             new DualCheckLocking(provider.GetRequiredService<ILog>(), new AsyncLock(provider.GetRequiredService<ILog>())))
                         .With(hubClient => hubBuilder.Configure(hubClient, provider));
-                    
-                    return hubClient;
-                };
+                }
                 Services.AddSingleton(HubClientFactory);
                 Services.AddSingleton<IHubClient<TDiscriminator>>(provider => provider.GetRequiredService<HubClient<TDiscriminator>>());
                 builder(hubBuilder);
