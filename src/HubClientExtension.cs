@@ -20,7 +20,7 @@ namespace Lantenix.Common.SignalR
                 typeof(TMethodsHandledByClient).GetMethods().ForEach(methodInfo =>
                 {
                     var parameterTypes = methodInfo.GetParameters().Select(parameter => parameter.ParameterType).ToArray();
-                    hubClient.HubConnection.On(methodInfo.Name ?? "", parameterTypes, async (parameters, state) =>
+                    hubClient.HubConnection.On(methodInfo.Name, parameterTypes, async (parameters, state) =>
                     {
                         // A handler that returns void or null is treated as already completed; a
                         // non-null return that is not a Task throws an invalid cast.
