@@ -45,7 +45,6 @@ namespace Lantenix.Common.SignalR
             // This loop only exits once an attempt sees Connected, so while the server stays
             // unreachable the returned task never completes.
             while (!await TryStart().ReturnOnAnyThread())
-
             {
                 _log.This(() => "Retrying connection in a while").Warning().Ignore();
                 await Task.Delay(5000).ReturnOnAnyThread();
