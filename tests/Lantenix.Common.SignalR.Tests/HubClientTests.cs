@@ -101,7 +101,7 @@ namespace Lantenix.Common.SignalR.Tests
         }
 
         [Fact]
-        public async Task The_unnamed_client_is_the_IHubClient()
+        public void The_unnamed_client_is_the_IHubClient()
         {
             using var host = HubServer.Client(s => s.AddLantenixSignalR(b => b.AddClient(_ => HubServer.Url(HubServer.FreePort()), _ => { })));
 
@@ -209,7 +209,7 @@ namespace Lantenix.Common.SignalR.Tests
 
             public Task StopAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
 
-            public Task InvokeCoreAsync(string metod, params object[] args) => Task.CompletedTask;
+            public Task InvokeCoreAsync(string method, params object[] args) => Task.CompletedTask;
 
             public IDisposable On(string methodName, Type[] parameterTypes, Func<object[], object, Task> handler, object state) => null;
         }
